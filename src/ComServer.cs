@@ -168,7 +168,7 @@ namespace SAP.VE.FileTransfer
             System.GC.Collect();
         }
 
-        private void InitializeCompositionContainer()
+        internal void InitializeCompositionContainer()
         {
             // An aggregate catalog that combines multiple catalogs
             var catalog = new AggregateCatalog();

@@ -33,7 +33,7 @@ namespace SAP.VE.FileTransfer
         /// Per-user location under the roaming application data folder, so each account that runs
         /// the service gets its own settings file.
         /// </summary>
-        private static readonly string _settingsFileLocation =
+        internal static readonly string _settingsFileLocation =
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 Path.Combine(@"SAP", Path.Combine(@"SAP 3D Visual Enterprise FileTransfer 1.0", @"Settings.xml")));

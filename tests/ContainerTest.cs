@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SAP.VE.FileTransfer.Tests
+{
+    /// <summary>
+    /// Composes the container as ComServer does, in a temporary ApplicationData (Mono reads
+    /// XDG_CONFIG_HOME), home (the user's registry) and machine registry, and stops the
+    /// container's dispatcher afterwards, since its thread keeps the process alive.
+    /// </summary>
+    public abstract class ContainerTest : IDisposable
+    {
+        protected static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "FileTransferTests-" + Guid.NewGuid().ToString("N"));
+
+        static ContainerTest()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(TestRoot, "config"));
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(TestRoot, "home"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TestRoot, "registry"));
+        }
+
+        protected ContainerTest()
+        {
+            new ComServer().InitializeCompositionContainer();
+        }
+
+        protected static string LogFileLocation
+        {
+            get { return Path.Combine(Path.GetDirectoryName(Settings._settingsFileLocation), "FileTransfer.log"); }
+        }
+
+        protected static string ReadLog()
+        {
+            return File.Exists(LogFileLocation) ? File.ReadAllText(LogFileLocation) : "";
+        }
+
+        public virtual void Dispose()
+        {
+            CompContainer.Current.GetExportedValue<IWorkItemDispatcher>().Stop();
+        }
+    }
+}
