@@ -177,8 +177,9 @@ namespace SAP.VE.FileTransfer
             // added as separate assemblies beside it.
             catalog.Catalogs.Add(new DirectoryCatalog(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)));
 
-            // Create the CompositionContainer with the parts in the catalog   
-            var compositionContainer = new CompositionContainer(catalog);
+            // Create the CompositionContainer with the parts in the catalog; thread-safe, since
+            // COM calls, the dispatcher and the work items use it from their own threads.
+            var compositionContainer = new CompositionContainer(catalog, true);
 
             // Fill the imports of this object
             CompContainer.SetContainerProvider(() => compositionContainer);
