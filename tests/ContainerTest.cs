@@ -8,7 +8,7 @@ namespace SAP.VE.FileTransfer.Tests
 {
     /// <summary>
     /// Composes the container as ComServer does, in a temporary ApplicationData (Mono reads
-    /// XDG_CONFIG_HOME), home (the user's registry) and machine registry, and stops the
+    /// XDG_CONFIG_HOME) and machine registry (test.runsettings moves the user's), and stops the
     /// container's dispatcher afterwards, since its thread keeps the process alive.
     /// </summary>
     public abstract class ContainerTest : IDisposable
@@ -18,7 +18,6 @@ namespace SAP.VE.FileTransfer.Tests
         static ContainerTest()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(TestRoot, "config"));
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(TestRoot, "home"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TestRoot, "registry"));
         }
 
