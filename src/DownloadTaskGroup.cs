@@ -201,6 +201,8 @@ namespace SAP.VE.FileTransfer
         private void UpdateCounters()
         {
             _counters.GroupTotalDuration = _groupTotalDurationStopwatch.ElapsedMilliseconds;
+            // A group that ran no task has no averages to take.
+            if (_counters.TotalTaskCount == 0) return;
             _counters.TaskAverageTotalDuration /= _counters.TotalTaskCount;
             _counters.TaskAverageInQueueDuration /= _counters.TotalTaskCount;
             _counters.TaskAverageInProgressDuration /= _counters.TotalTaskCount;

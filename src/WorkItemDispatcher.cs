@@ -117,7 +117,8 @@ namespace SAP.VE.FileTransfer
         /// <summary>
         /// The queue wait in the dispatcher loop consumed one count; it is released first, and one
         /// count is then taken back for each dequeued item, so the semaphore keeps matching the
-        /// queue length. The method starts at most one item per call.
+        /// queue length. The method starts at most one item per call; when it starts none, because
+        /// every item left was cancelled, it gives the thread slot back.
         /// </summary>
         private void DispatchWorkItem()
         {
@@ -142,6 +143,8 @@ namespace SAP.VE.FileTransfer
                     }
                 }
             }
+
+            _workItemThreadsSemaphore.Release();
         }
 
         /// <summary>
