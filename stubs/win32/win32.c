@@ -1,6 +1,7 @@
 /*
  * Stand-in for the Win32 functions that Win32.cs imports and ComServer calls: ole32's class
- * object table, user32's thread message queue and kernel32's thread id. These machines have no
+ * object table (with CoCreateInstance for the COM client stand-in in stubs/comhost), user32's
+ * thread message queue and kernel32's thread id. These machines have no
  * Windows; the build compiles this file into libole32.so, libuser32.so and libkernel32.so, which
  * Mono loads for ole32.dll, user32.dll and kernel32.dll. There are no windows, so messages go to
  * threads only.
@@ -17,6 +18,7 @@ typedef int32_t HRESULT;
 #define S_OK 0
 #define E_OUTOFMEMORY ((HRESULT)0x8007000E)
 #define CO_E_OBJNOTREG ((HRESULT)0x800401FB)
+#define REGDB_E_CLASSNOTREG ((HRESULT)0x80040154)
 #define REGCLS_SUSPENDED 4
 #define WM_QUIT 0x0012
 
@@ -100,6 +102,29 @@ HRESULT CoRevokeClassObject(uint32_t cookie)
     entry->factory->vtbl->Release(entry->factory);
     free(entry);
     return S_OK;
+}
+
+/* Asks the class factory registered (and resumed) for the CLSID to create the object. */
+HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const GUID *iid, void **object)
+{
+    IClassFactory *factory = NULL;
+    HRESULT hr;
+
+    *object = NULL;
+    pthread_mutex_lock(&lock);
+    for (struct ClassObject *entry = class_objects; entry; entry = entry->next) {
+        if (!entry->suspended && memcmp(&entry->clsid, clsid, sizeof *clsid) == 0) {
+            factory = entry->factory;
+            factory->vtbl->AddRef(factory);
+            break;
+        }
+    }
+    pthread_mutex_unlock(&lock);
+
+    if (!factory) return REGDB_E_CLASSNOTREG;
+    hr = factory->vtbl->CreateInstance(factory, outer, iid, object);
+    factory->vtbl->Release(factory);
+    return hr;
 }
 
 /* kernel32 */
