@@ -21,7 +21,7 @@ namespace SAP.VE.FileTransfer
     /// </summary>
     static class Logger
     {
-        private static readonly string _logFileLocation =
+        internal static readonly string _logFileLocation =
             Path.Combine(Path.GetDirectoryName(Settings._settingsFileLocation), "FileTransfer.log");
 
         private static readonly object _syncRoot = new object();

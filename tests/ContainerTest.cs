@@ -26,10 +26,7 @@ namespace SAP.VE.FileTransfer.Tests
             new ComServer().InitializeCompositionContainer();
         }
 
-        protected static string LogFileLocation
-        {
-            get { return Path.Combine(Path.GetDirectoryName(Settings._settingsFileLocation), "FileTransfer.log"); }
-        }
+        protected static string LogFileLocation { get { return Logger._logFileLocation; } }
 
         protected static string ReadLog()
         {
