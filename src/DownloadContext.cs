@@ -63,9 +63,11 @@ namespace SAP.VE.FileTransfer
 
 
             string targetDomain;
+            Uri target;
             try
             {
-                targetDomain = new Uri(targetUri).GetLeftPart(UriPartial.Authority);
+                target = new Uri(targetUri);
+                targetDomain = target.GetLeftPart(UriPartial.Authority);
             }
             catch (UriFormatException e)
             {
@@ -74,8 +76,9 @@ namespace SAP.VE.FileTransfer
             }
 
             // Exact string match, so whitelist entries must be normalized the same way, which
-            // GetDomainFromUrl does.
-            return (sourceDomain == targetDomain) || _domainWhitelist.Contains(targetDomain);
+            // GetDomainFromUrl does: scheme and authority, or the authority alone for a bare domain.
+            return (sourceDomain == targetDomain) || _domainWhitelist.Contains(targetDomain)
+                || ((target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps) && _domainWhitelist.Contains(target.Authority));
         }
 
 
@@ -111,8 +114,9 @@ namespace SAP.VE.FileTransfer
                 }
                 else
                 {
+                    // A bare domain keeps no scheme, so it admits both http and https.
                     if (Uri.TryCreate(Uri.UriSchemeHttp + "://" + url, UriKind.Absolute, out resultUri))
-                        return resultUri.GetLeftPart(UriPartial.Authority);
+                        return resultUri.Authority;
                 }
 
                 Logger.Write(LogSeverity.Warning, _thisClassName, String.Format("Not an HTTP/HTTPS URL in the URL redirection whitelist: {0}.", url));

@@ -43,6 +43,7 @@ namespace SAP.VE.FileTransfer.Tests
             WritePolicyFile(true, "b.example");
             var context = new DownloadContext();
             Assert.True(context.IsAllowedUrlRedirection("http://a.example/x", "http://b.example/x"));
+            Assert.True(context.IsAllowedUrlRedirection("http://a.example/x", "https://b.example/x"));
             Assert.False(context.IsAllowedUrlRedirection("http://a.example/x", "http://c.example/x"));
 
             WritePolicyFile(false, "b.example");
