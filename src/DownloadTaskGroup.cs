@@ -41,9 +41,13 @@ namespace SAP.VE.FileTransfer
             get { return _status; }
             set
             {
-                if (_status != value)
+                // Close and the last finishing task may both set Closed at once; the lock lets one
+                // of them make the change. The event is fired outside it.
+                DownloadTaskGroupStatus oldStatus;
+                lock (_syncRoot)
                 {
-                    DownloadTaskGroupStatus oldStatus = _status;
+                    oldStatus = _status;
+                    if (oldStatus == value) return;
                     _status = value;
 
                     if (_status == DownloadTaskGroupStatus.Closed)
@@ -51,9 +55,9 @@ namespace SAP.VE.FileTransfer
                         _groupTotalDurationStopwatch.Stop();
                         UpdateCounters();
                     }
-
-                    FireStatusChanged(oldStatus, _status);
                 }
+
+                FireStatusChanged(oldStatus, value);
             }
         }
 
@@ -65,8 +69,11 @@ namespace SAP.VE.FileTransfer
         /// </summary>
         public void Close()
         {
-            if (IsClosed) throw new InvalidOperationException("The task group is already closed.");
-            IsClosed = true;
+            lock (_syncRoot)
+            {
+                if (IsClosed) throw new InvalidOperationException("The task group is already closed.");
+                IsClosed = true;
+            }
 
             // Interlocked.Read keeps the 64-bit read atomic on 32-bit processes.
             if (Interlocked.Read(ref _liveTaskCount) == 0) Status = DownloadTaskGroupStatus.Closed;
@@ -82,10 +89,14 @@ namespace SAP.VE.FileTransfer
         /// </summary>
         void IDownloadTaskGroupInternal.AddTask(IDownloadTask task)
         {
-            if (IsClosed) throw new InvalidOperationException(string.Format(
-                "Cannot add a task to the closed task group '{0}'.", Name));
+            // Under the lock, so Close cannot come between the check and the increment.
+            lock (_syncRoot)
+            {
+                if (IsClosed) throw new InvalidOperationException(string.Format(
+                    "Cannot add a task to the closed task group '{0}'.", Name));
 
-            Interlocked.Increment(ref _liveTaskCount);
+                Interlocked.Increment(ref _liveTaskCount);
+            }
 
             ((DownloadTaskBase)task).StatusChanged += new DownloadTaskStatusChangedEventHandler(Task_StatusChanged);
         }
@@ -119,6 +130,10 @@ namespace SAP.VE.FileTransfer
 
         void Task_StatusChanged(IDownloadTask task, DownloadTaskStatus oldStatus, DownloadTaskStatus newStatus)
         {
+            // A task that leaves Suspended makes the suspended group active again.
+            if (oldStatus == DownloadTaskStatus.Suspended && Status == DownloadTaskGroupStatus.Suspended)
+                Status = DownloadTaskGroupStatus.Active;
+
             // The first switch updates per-status counters and group status. The second handles
             // the final states: unsubscribing and gathering task statistics.
             switch (newStatus)
