@@ -70,7 +70,7 @@ namespace SAP.VE.FileTransfer
 
             _counters.ResponseDuration = responseStopwatch.ElapsedMilliseconds;
 
-            string localFilePath = Path.Combine(LocalFolder, Uri.UnescapeDataString(uri.Segments[uri.Segments.Length - 1]));
+            string localFilePath = Path.Combine(LocalFolder, Path.GetFileName(Uri.UnescapeDataString(uri.Segments[uri.Segments.Length - 1])));
             Stopwatch downloadStopwatch = Stopwatch.StartNew();
             using (response)
             using (cancellationToken.Register(response.Close))
