@@ -124,8 +124,6 @@ namespace SAP.VE.FileTransfer
 
         void RegisterClassFactory()
         {
-            // Unused here; the factory checks interface ids itself.
-            Guid iidDownloadManager = typeof(IDownloadManager).GUID;
             Guid clsidDownloadManager = typeof(DownloadManager).GUID;
 
             // Suspend local server until we've hooked our class factories
@@ -204,7 +202,7 @@ namespace SAP.VE.FileTransfer
             // Only the transition to zero posts the quit message; a later Lock cannot restart the
             // loop once it has ended.
             if (count == 0)
-                Win32.PostThreadMessage(_mainThreadId, (uint)WindowMessage.QUIT, UIntPtr.Zero, IntPtr.Zero);
+                Win32.PostThreadMessage(_mainThreadId, Win32.WM_QUIT, UIntPtr.Zero, IntPtr.Zero);
 
             return count;
         }

@@ -8,9 +8,4 @@ namespace SAP.VE.FileTransfer
         int Lock();
         int Unlock();
     }
-
-    enum WindowMessage : uint
-    {
-        QUIT = Win32.WM_QUIT
-    }
 }
