@@ -26,8 +26,8 @@ namespace SAP.VE.FileTransfer
 
             // Look for the interfaces that we support
             if (interfaceId == typeof(IDownloadManager).GUID ||
-                interfaceId == new Guid("{00020400-0000-0000-C000-000000000046}") ||   // Dispatch
-                interfaceId == new Guid("{00000000-0000-0000-C000-000000000046}"))    // IUnknown
+                interfaceId == new Guid(Win32.IID_IDispatch) ||
+                interfaceId == new Guid(Win32.IID_IUnknown))
             {
                 DownloadManager manager;
                 // All clients share one live manager; a new one is created only after the previous
@@ -54,14 +54,14 @@ namespace SAP.VE.FileTransfer
                 Marshal.ThrowExceptionForHR(Win32.E_NOINTERFACE);
             }
 
-            return 0; // S_OK
+            return Win32.S_OK;
         }
 
         public int LockServer(bool doLock)
         {
             // Ignored: server lifetime is driven by ComServer Lock and Unlock, not by client
             // LockServer calls.
-            return 0; // S_OK
+            return Win32.S_OK;
         }
 
         #endregion
