@@ -55,7 +55,7 @@ namespace SAP.VE.FileTransfer
                 "Enqueue work item '{0}', total work item count = {1}.", workItem.Name, _queue.Count));
 
             // Wakes the dispatcher thread; the semaphore count tracks the number of queued items.
-            int prevWorkItems = _workItemQueueSemaphore.Release() + 1;
+            _workItemQueueSemaphore.Release();
         }
 
         public void Stop()
@@ -122,22 +122,22 @@ namespace SAP.VE.FileTransfer
         /// </summary>
         private void DispatchWorkItem()
         {
-            int prevWorkItems = _workItemQueueSemaphore.Release() + 1;
+            _workItemQueueSemaphore.Release();
 
             while (!_queue.IsEmpty)
             {
-                IWorkItem si;
-                if (_queue.TryDequeue(out si))
+                IWorkItem workItem;
+                if (_queue.TryDequeue(out workItem))
                 {
                     _workItemQueueSemaphore.WaitOne();
 
-                    if (!si.IsCancelled)
+                    if (!workItem.IsCancelled)
                     {
                         Thread thread = new Thread(new ParameterizedThreadStart(WorkItemThreadFunc));
                         Tracer.Write(LogSeverity.Verbose, _thisClassName, string.Format(
-                            "Work item '{0}' dispatched.", si.Name));
+                            "Work item '{0}' dispatched.", workItem.Name));
 
-                        thread.Start(si);
+                        thread.Start(workItem);
 
                         return;
                     }
@@ -153,13 +153,13 @@ namespace SAP.VE.FileTransfer
         /// </summary>
         private void WorkItemThreadFunc(object obj)
         {
-            IWorkItem si = (IWorkItem)obj;
+            IWorkItem workItem = (IWorkItem)obj;
 
-            Tracer.Write(LogSeverity.Verbose, _thisClassName, string.Format("Work item '{0}' started.", si.Name));
+            Tracer.Write(LogSeverity.Verbose, _thisClassName, string.Format("Work item '{0}' started.", workItem.Name));
 
             try
             {
-                si.Run();
+                workItem.Run();
             }
             catch (InvalidOperationException)
             {
@@ -167,9 +167,9 @@ namespace SAP.VE.FileTransfer
             }
             finally
             {
-                WorkItemFinished(si);
+                WorkItemFinished(workItem);
                 Tracer.Write(LogSeverity.Verbose, _thisClassName, string.Format(
-                    "Work item '{0}' finished, total work item count left = {1}.", si.Name, _queue.Count));
+                    "Work item '{0}' finished, total work item count left = {1}.", workItem.Name, _queue.Count));
             }
         }
 
