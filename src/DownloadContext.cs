@@ -29,7 +29,7 @@ namespace SAP.VE.FileTransfer
             // is present.
             var urlRedirectionSettingsReader = GroupPolicyUrlRedirectionReader.IsUrlRedirectionGroupPolicyOn() ?
                 (UrlRedirectionReader)new GroupPolicyUrlRedirectionReader() :
-                (UrlRedirectionReader)new XmlFileUrlRedirectionReader();
+                new XmlFileUrlRedirectionReader();
 
             _allowAnyUrlRedirection = urlRedirectionSettingsReader.AllowAnyUrlRedirection;
             _domainWhitelist = urlRedirectionSettingsReader.DomainWhitelist;

@@ -21,8 +21,6 @@ namespace SAP.VE.FileTransfer
         /// </summary>
         long _liveTaskCount = 0;
 
-        IDownloadTaskGroup _thisGroup { get { return this; } }
-
         DownloadTaskGroupStatus _status = DownloadTaskGroupStatus.Created;
         DownloadTaskGroupInstrumentationCounters _counters;
 
@@ -123,9 +121,8 @@ namespace SAP.VE.FileTransfer
 
         private void FireStatusChanged(DownloadTaskGroupStatus oldStatus, DownloadTaskGroupStatus newStatus)
         {
-            IDownloadTaskGroup group = _thisGroup;
             DelegateHelper.Invoke<DownloadTaskGroupStatusChangedEventHandler>(ref StatusChanged,
-                handler => handler(group, oldStatus, newStatus));
+                handler => handler(this, oldStatus, newStatus));
         }
 
         void Task_StatusChanged(IDownloadTask task, DownloadTaskStatus oldStatus, DownloadTaskStatus newStatus)
