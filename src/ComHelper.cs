@@ -26,7 +26,7 @@ namespace SAP.VE.FileTransfer
                 // this class out of process.
                 using (RegistryKey localServerRegKey = clsidRootRegKey.CreateSubKey("LocalServer32"))
                 {
-                    // eclare it as DefaultValue
+                    // declare it as DefaultValue
                     localServerRegKey.SetValue("", Assembly.GetExecutingAssembly().Location, RegistryValueKind.String);
                 }
             }

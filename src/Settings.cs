@@ -44,7 +44,7 @@ namespace SAP.VE.FileTransfer
         /// </summary>
         private LogSeverity _loggerSeverityLevel = LogSeverity.Info;
         private LogSeverity _tracerSeverityLevel = LogSeverity.Info;
-        private int _maxDownloadParallelTaskCount = 8;
+        private int _maxParallelDownloadTaskCount = 8;
         private int _maxDownloadRedirectionCount = 8;
 
         /// <summary>
@@ -126,10 +126,10 @@ namespace SAP.VE.FileTransfer
             {
                 // The explicit int cast throws FormatException when the element text is not an
                 // integer.
-                _maxDownloadParallelTaskCount = (int)settingsElem;
+                _maxParallelDownloadTaskCount = (int)settingsElem;
                 // Zero means "one per processor"; on an 8-core machine, for example, the limit
                 // becomes 8.
-                if (_maxDownloadParallelTaskCount == 0) _maxDownloadParallelTaskCount = Environment.ProcessorCount;
+                if (_maxParallelDownloadTaskCount == 0) _maxParallelDownloadTaskCount = Environment.ProcessorCount;
             }
 
             settingsElem = settingsDoc.Root.Element(EName(E.MaxDownloadRedirectionCount));
@@ -142,7 +142,7 @@ namespace SAP.VE.FileTransfer
 
         public LogSeverity LoggerSeverityLevel { get { return _loggerSeverityLevel; } }
         public LogSeverity TracerSeverityLevel { get { return _tracerSeverityLevel; } }
-        public int MaxParallelDownloadTaskCount { get { return _maxDownloadParallelTaskCount; } }
+        public int MaxParallelDownloadTaskCount { get { return _maxParallelDownloadTaskCount; } }
         public int MaxDownloadRedirectionCount { get { return _maxDownloadRedirectionCount; } }
         
         #endregion
